@@ -1,0 +1,28 @@
+using System.IO;
+using HTML2PDFCSCL.Properties;
+using Xunit;
+
+namespace HTML2PDFCSCL.Tests
+{
+    /// <summary>
+    /// Runs with nothing listening at the config's address: the stand-in runs only for the
+    /// conversion tests, and the test classes run one after another.
+    /// </summary>
+    public class NoServerTests : RunTests
+    {
+        [Theory]
+        [InlineData("", "ParameterSRC")]
+        [InlineData("in/none.html", "FileNotExist")]
+        [InlineData("none.txt", "FileNotExist")]
+        [InlineData("in/page.html", "strConnectionFailed")]
+        public void FailureIsReportedWithExitCodeMinusOne(string src, string message)
+        {
+            Write("in/page.html", "<p>Hello</p>");
+            string[] args = src == "" ? new string[0] : new[] { "-src", D(src), "-dst", D("out") };
+
+            Assert.Equal(-1, Run(args));
+            Assert.Contains(Resources.ResourceManager.GetString(message), Output);
+            Assert.False(Directory.Exists(D("out")));
+        }
+    }
+}
