@@ -78,12 +78,9 @@ namespace ConversionServer
         /// </summary>
         public int GetStatus(string jobGuid)
         {
-            StoredJob job;
-            lock (jobs)
-            {
-                if (jobGuid == null || !jobs.TryGetValue(jobGuid, out job))
-                    return 0;
-            }
+            StoredJob job = Find(jobGuid);
+            if (job == null)
+                return 0;
             lock (job)
             {
                 if (job.Status != 1)
@@ -103,16 +100,24 @@ namespace ConversionServer
 
         public byte[] DownloadResult(string jobGuid, int index, bool temp)
         {
-            StoredJob job;
-            lock (jobs)
-            {
-                if (jobGuid == null || !jobs.TryGetValue(jobGuid, out job))
-                    return new byte[0];
-            }
+            StoredJob job = Find(jobGuid);
+            if (job == null)
+                return new byte[0];
             lock (job)
             {
                 return job.Status == 4 ? job.Pdf : new byte[0];
             }
+        }
+
+        private static StoredJob Find(string jobGuid)
+        {
+            StoredJob job = null;
+            lock (jobs)
+            {
+                if (jobGuid != null)
+                    jobs.TryGetValue(jobGuid, out job);
+            }
+            return job;
         }
 
         private static byte[] Convert(string ext, byte[] data)
