@@ -437,7 +437,17 @@ namespace HTML2PDFCSCL
 								_error = string.Empty;
 								AddRecordToLog(2, "EVENT", Resources.eventUploaded, inputFile, Profile, "Ok", "", "");
 								Status = jobStatus.uploaded;
+								// The shortcut is sent, so it is removed from the temp folder.
+								if (IsUrl)
+								{
+									File.Delete(Path.Combine(tmpDir, Guid + ".url"));
+								}
 								return;
+							}
+							else
+							{
+								Error = Resources.ErrorConverting;
+								Status = jobStatus.stopped;
 							}
 						}
 						catch (Exception e)
@@ -495,14 +505,14 @@ namespace HTML2PDFCSCL
 				{
 					string jobGuId = JobGuId;
 					bool temp = false;
-					byte[] bytes = client.DownloadResult(jobGuId, 0, temp);
-					if (bytes == null || bytes.Length == 0)
-					{
-						Error = Resources.DownloadFailed;
-						return;
-					}
 					try
 					{
+						byte[] bytes = client.DownloadResult(jobGuId, 0, temp);
+						if (bytes == null || bytes.Length == 0)
+						{
+							Error = Resources.DownloadFailed;
+							return;
+						}
 						// Подставляем в соответствии с шаблоном значения переменных для точного определения
 						//имени конечного файла
 						OutputFile = GetPathWithoutVariables(OutputFile);
@@ -567,7 +577,7 @@ namespace HTML2PDFCSCL
 				{
 					// исправляем ошибку, если не задан временый файл
 					// и происходит обращение к пути TempFile
-					if (string.IsNullOrWhiteSpace(TempFile) && File.Exists(TempFile))
+					if (!string.IsNullOrWhiteSpace(TempFile) && File.Exists(TempFile))
 					{
 						string dirName = Path.GetDirectoryName(TempFile);
 						if (Directory.Exists(dirName))

@@ -44,8 +44,7 @@ namespace HTML2PDFCSCL
         internal List<ErrorRecord> errors = new List<ErrorRecord>();
         internal int ExitStatusCode;
         /// <summary>
-        /// Default masks for folder input; AddJobs replaces this field with the wildcard pattern,
-        /// and the new value stays for later calls on this instance.
+        /// Default masks for folder input; a wildcard input uses its own pattern instead.
         /// </summary>
         string[] filters = new string[] { "*.zip", "*.htm", "*.html", "*.chtm", "*.chtml", "*.url", "*.pdf" };
         private string[] _variables = new string[] { "{date}", "{time}", "{origname}", "{origext}", "{profile}" };
@@ -167,10 +166,10 @@ namespace HTML2PDFCSCL
                     ProcessId.Id = Convert.ToInt32(regWork.GetValue("LastJobID", 1));
             }
 
-            CollectFiles();
-            // Started only after CollectFiles returns, which happens once all workers have ended.
+            // Started before CollectFiles, which returns once all workers have ended.
             Thread testingConnection = new Thread(TestingConnection) { CurrentCulture = Thread.CurrentThread.CurrentCulture, CurrentUICulture = Thread.CurrentThread.CurrentUICulture };
             testingConnection.Start();
+            CollectFiles();
         }
         private void TestingConnection()
         {
@@ -280,6 +279,8 @@ namespace HTML2PDFCSCL
                                         // removed, a line such as ";name" makes the target the
                                         // source.
                                         var splittedLine = line.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+                                        if (splittedLine.Length == 0)
+                                            continue;
                                         inFilePath = splittedLine[0].Trim();
                                         outFilePath = destinationFilePath; // initial
 
@@ -314,7 +315,7 @@ namespace HTML2PDFCSCL
                                         AddJobs(ref tempListFiles, inFilePath, outFilePath, errFolder, processSubfolders, maxAttempts, waitingTime, profile, delInFile, skipLockedFile);
                                     }
                                     else
-                                        AddJobs(ref tempListFiles, line, outFilePath, errFolder, processSubfolders, maxAttempts, waitingTime, profile, delInFile, skipLockedFile);
+                                        AddJobs(ref tempListFiles, line, destinationFilePath, errFolder, processSubfolders, maxAttempts, waitingTime, profile, delInFile, skipLockedFile);
                                 }
                             }
                         }
@@ -407,8 +408,9 @@ namespace HTML2PDFCSCL
             else
             {
                 // add all files from folder (wildcard)
+                string[] masks = filters;
                 if (isWildcard)
-                    filters = new string[] { Path.GetFileName(inPath) };
+                    masks = new string[] { Path.GetFileName(inPath) };
 
                 if (!string.IsNullOrWhiteSpace(UsersExts))
                 {
@@ -422,7 +424,7 @@ namespace HTML2PDFCSCL
                     // User extensions replace the default filters completely.
                     return; // we write files from other dir which was sent as args
                 }
-                foreach (string filter in filters)
+                foreach (string filter in masks)
                     AddFilesToList(ref tempListFiles, inPath, outPath, errFolder, processSubfolders, maxAttempts, waitingTime, profile, filter, delInFile, skipLockedFile, isWildcard);
             } // if - else  
         }
@@ -519,10 +521,14 @@ namespace HTML2PDFCSCL
             try
             {
                 // For a wildcard input the search starts in the folder of the pattern. Any error,
-                // such as a folder that does not exist, simply yields no files.
+                // such as a folder that does not exist, is logged and yields no files.
                 files = Directory.GetFiles(isWildcard ? Path.GetDirectoryName(inFolder) : inFolder, filter, subfolders ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
             }
-            catch { }
+            catch (Exception e)
+            {
+                AddRecordToLog(1, "ERROR", "", inFolder, profile, e.Message, "", "");
+                ExitStatusCode = -1;
+            }
 
             if (files != null)
             {
@@ -533,7 +539,7 @@ namespace HTML2PDFCSCL
                         outPath = Path.GetDirectoryName(file);
                     else
                         if (subfolders)
-                        outPath = Path.GetDirectoryName(file.Replace(inFolder, outFolder));
+                        outPath = Path.GetDirectoryName(file.Replace(isWildcard ? Path.GetDirectoryName(inFolder) : inFolder, outFolder));
 
                     if (!File.Exists(Path.Combine(Path.GetDirectoryName(file), Path.GetFileName(file) + ".lock")))
                     {
@@ -590,7 +596,10 @@ namespace HTML2PDFCSCL
                     // Any job with exit code -1 forces the overall code to -1; otherwise the first
                     // nonzero code reported by a finished or stopped job is kept and later ones do
                     // not overwrite it.
-                    ExitStatusCode = (job.ExitStatusCode == -1) ? -1 : (ExitStatusCode == 0) ? job.ExitStatusCode : ExitStatusCode;
+                    if (job.ExitStatusCode == -1)
+                        ExitStatusCode = -1;
+                    else
+                        Interlocked.CompareExchange(ref ExitStatusCode, job.ExitStatusCode, 0);
                     AddError(job, (job.Status == Job.jobStatus.stopped) ? true : false);
                     RemoveJob(job);
                 }

@@ -86,6 +86,10 @@ namespace HTML2PDFCSCL.Tests
 
             Assert.Equal(0, Run("-src", D("in/*.htm"), "-dst", D("out")));
             Assert.Equal(new[] { D("out/b.pdf") }, Directory.GetFiles(D("out")));
+
+            Write("in/sub/c.htm", "<p>gamma</p>");
+            Assert.Equal(0, Run("-src", D("in/*.htm"), "-dst", D("out2"), "-subfolders"));
+            Assert.Contains("(gamma)", Pdf("out2/sub/c.pdf"));
         }
 
         [Fact]
@@ -94,12 +98,19 @@ namespace HTML2PDFCSCL.Tests
             Write("in/a.html", "<p>alpha</p>");
             Write("in/b.htm", "<p>beta</p>");
             Write("in/c.html", "<p>gamma</p>");
-            string list = Write("list.txt", D("in/a.html") + "\n" + D("in/b.htm") + ";named\n" + D("in/c.html") + ";" + D("elsewhere/c2.pdf") + "\n");
+            Write("in/d.html", "<p>delta</p>");
+            string list = Write("list.txt", D("in/a.html") + "\n" + D("in/b.htm") + ";named\n" + D("in/c.html") + ";" + D("elsewhere/c2.pdf") + "\n" + D("in/d.html") + "\n");
 
             Assert.Equal(0, Run("-src", list, "-dst", D("out")));
             Assert.Contains("(alpha)", Pdf("out/a.pdf"));
             Assert.Contains("(beta)", Pdf("out/named.pdf"));
             Assert.Contains("(gamma)", Pdf("out/c2.pdf"));
+            Assert.Contains("(delta)", Pdf("out/d.pdf"));
+
+            Write("in2/e.html", "<p>epsilon</p>");
+            string patterns = Write("patterns.txt", D("in/*.htm") + "\n" + D("in2") + "\n");
+            Assert.Equal(0, Run("-src", patterns, "-dst", D("out2")));
+            Assert.Equal(new[] { D("out2/b.pdf"), D("out2/e.pdf") }, Directory.GetFiles(D("out2")).OrderBy(f => f));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Threading.Tasks;
 using HTML2PDFCSCL.Properties;
 using Xunit;
 
@@ -23,6 +24,19 @@ namespace HTML2PDFCSCL.Tests
             Assert.Equal(-1, Run(args));
             Assert.Contains(Resources.ResourceManager.GetString(message), Output);
             Assert.False(Directory.Exists(D("out")));
+        }
+
+        [Fact]
+        public void LostServerIsReportedWhileAJobWaits()
+        {
+            // The locked input keeps its job waiting; the lock ends after a while, so that a run
+            // which never asks for the server still ends.
+            string page = Write("in/page.html", "<p>Hello</p>");
+            FileStream open = new FileStream(page, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+            Task.Delay(5000).ContinueWith(t => open.Dispose());
+
+            Assert.Equal(-1, Run("-src", page, "-dst", D("out")));
+            Assert.Contains(Resources.ConnectionFalied, Output);
         }
     }
 }
