@@ -518,11 +518,12 @@ namespace HTML2PDFCSCL
                 }
             }
             string[] files = null;
+            // For a wildcard input the search starts in the folder of the pattern.
+            string searchFolder = isWildcard ? Path.GetDirectoryName(inFolder) : inFolder;
             try
             {
-                // For a wildcard input the search starts in the folder of the pattern. Any error,
-                // such as a folder that does not exist, is logged and yields no files.
-                files = Directory.GetFiles(isWildcard ? Path.GetDirectoryName(inFolder) : inFolder, filter, subfolders ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
+                // Any error, such as a folder that does not exist, is logged and yields no files.
+                files = Directory.GetFiles(searchFolder, filter, subfolders ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
             }
             catch (Exception e)
             {
@@ -539,7 +540,7 @@ namespace HTML2PDFCSCL
                         outPath = Path.GetDirectoryName(file);
                     else
                         if (subfolders)
-                        outPath = Path.GetDirectoryName(file.Replace(isWildcard ? Path.GetDirectoryName(inFolder) : inFolder, outFolder));
+                        outPath = Path.GetDirectoryName(file.Replace(searchFolder, outFolder));
 
                     if (!File.Exists(Path.Combine(Path.GetDirectoryName(file), Path.GetFileName(file) + ".lock")))
                     {
