@@ -17,9 +17,9 @@ namespace HTML2PDFCSCL
 			// through this lock. Readers of Errors should take the same lock.
 			lock (Errors)
 			{
-				ErrorRecord TmpErr = new ErrorRecord
+				Errors.Add(new ErrorRecord
 				{
-				TypeMessage = typeMessage,
+					TypeMessage = typeMessage,
 					DateTime = DateTime.Now.ToString(CultureInfo.CurrentCulture),
 					ErrorKeyword = errorKeyword,
 					ShortText = shortText,
@@ -29,8 +29,7 @@ namespace HTML2PDFCSCL
 					ErrorMessage = errorMessage,
 					Action = action,
 					EndFolderPath = endFolder
-				};
-				Errors.Add(TmpErr);
+				});
 			}
 		}
 
@@ -66,11 +65,11 @@ namespace HTML2PDFCSCL
 		private static int _uploadCounter = 0;
 		private static void IncrementUploadCounter()
 		{
-			System.Threading.Interlocked.Increment(ref _uploadCounter);
+			Interlocked.Increment(ref _uploadCounter);
 		}
 		private static void DecrementUploadCounter()
 		{
-			System.Threading.Interlocked.Decrement(ref _uploadCounter);
+			Interlocked.Decrement(ref _uploadCounter);
 		}
 		#endregion
 
@@ -260,12 +259,10 @@ namespace HTML2PDFCSCL
 			try
 			{
 				UploadJobData jobData = data as UploadJobData;
-				string tmpFilePath = Path.Combine(Path.GetTempPath(), "fcprosample_pes.xml");
-				string fileData = jobData.FilePath;
 				// The whole file is read into memory and sent in one call. JobGuId is set only
 				// when the service returns a GUID and at least one page. Otherwise status checks
 				// use whatever JobGuId held before.
-				JobResult jobResult = client.UploadJobEx8(jobData.Ext.ToUpper(), jobData.SettingsName, jobData.GfiName, jobData.MaxPages, jobData.AdditionalOutput, jobData.Label, jobData.Priority, File.ReadAllBytes(fileData));
+				JobResult jobResult = client.UploadJobEx8(jobData.Ext.ToUpper(), jobData.SettingsName, jobData.GfiName, jobData.MaxPages, jobData.AdditionalOutput, jobData.Label, jobData.Priority, File.ReadAllBytes(jobData.FilePath));
 				if (!string.IsNullOrEmpty(jobResult.JobGuid) && jobResult.PageCount > 0)
 				{
 					JobGuId = jobResult.JobGuid;
@@ -407,15 +404,12 @@ namespace HTML2PDFCSCL
 						try
 						{
 							string dataFile = !string.IsNullOrWhiteSpace(TempFile) ? TempFile : inputFile;
-							int maxPages = -1;
-							string label = Path.GetFileName(dataFile);
-							string ext = Path.GetExtension(dataFile).ToLower().TrimStart(new[] { '.' });
 							UploadJobData jobData = new UploadJobData
 							{
-								Ext = ext,
+								Ext = Path.GetExtension(dataFile).ToLower().TrimStart(new[] { '.' }),
 								SettingsName = Profile,
-								MaxPages = maxPages,
-								Label = label,
+								MaxPages = -1,
+								Label = Path.GetFileName(dataFile),
 								FilePath = dataFile,
 								Priority = 5,
 								GfiName = ""
@@ -503,11 +497,9 @@ namespace HTML2PDFCSCL
 				// timeout.
 				if (status == 4)
 				{
-					string jobGuId = JobGuId;
-					bool temp = false;
 					try
 					{
-						byte[] bytes = client.DownloadResult(jobGuId, 0, temp);
+						byte[] bytes = client.DownloadResult(JobGuId, 0, false);
 						if (bytes == null || bytes.Length == 0)
 						{
 							Error = Resources.DownloadFailed;
@@ -522,7 +514,7 @@ namespace HTML2PDFCSCL
 							Directory.CreateDirectory(dirName);
 						}
 						// сохраняем индикатор того, существует ли уже файл перед его записью
-						int fileExist = File.Exists(OutputFile) ? 1 : 0;
+						bool fileExist = File.Exists(OutputFile);
 						// записываем данные в файл
 						CopyFile(bytes, OutputFile, Overwrite);
 						// меняем значение статуса
@@ -531,7 +523,7 @@ namespace HTML2PDFCSCL
 						// добавляем запись в журнал событий
 						AddRecordToLog(2, "EVENT", Resources.eventDownload, InputFile, Profile, "Ok", "", Path.GetDirectoryName(OutputFile));
 						// если файл был перезаписан то добавлем запись об этом в лог
-						if (fileExist == 1 && Overwrite)
+						if (fileExist && Overwrite)
 						{
 							AddRecordToLog(2, "EVENT", Resources.FileIsOverwritten, InputFile, Profile, "Ok", "", Path.GetDirectoryName(OutputFile));
 						}
