@@ -85,8 +85,7 @@ namespace HTML2PDFCSCL
         {
             lock (errors)
             {
-                ErrorRecord errorToPrint = new ErrorRecord { TypeMessage = typeMessage, DateTime = DateTime.Now.ToString(CultureInfo.CurrentCulture), ErrorKeyword = errorKeyword, InFilePath = inFile, Profile = profile, ShortText = shortText, ErrorMessage = errorMessage, Action = action, EndFolderPath = endFolder };
-                errors.Add(errorToPrint);
+                errors.Add(new ErrorRecord { TypeMessage = typeMessage, DateTime = DateTime.Now.ToString(CultureInfo.CurrentCulture), ErrorKeyword = errorKeyword, InFilePath = inFile, Profile = profile, ShortText = shortText, ErrorMessage = errorMessage, Action = action, EndFolderPath = endFolder });
             }
         }
 
@@ -160,7 +159,7 @@ namespace HTML2PDFCSCL
         {
             // CreateSubKey opens the key, or creates it on first run; LastJobID starts at 1 when
             // the value is missing.
-            using (RegistryKey regWork = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Properties.Resources.RegistryKey + Properties.Resources.AppName))
+            using (RegistryKey regWork = Registry.CurrentUser.CreateSubKey(Properties.Resources.RegistryKey + Properties.Resources.AppName))
             {
                 if (regWork != null)
                     ProcessId.Id = Convert.ToInt32(regWork.GetValue("LastJobID", 1));
@@ -229,7 +228,7 @@ namespace HTML2PDFCSCL
             }
 
             // all threads done, we can save last id
-            using (RegistryKey regWork = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Properties.Resources.RegistryKey + Properties.Resources.AppName))
+            using (RegistryKey regWork = Registry.CurrentUser.CreateSubKey(Properties.Resources.RegistryKey + Properties.Resources.AppName))
             {
                 // Written only after all workers have ended, so the saved value covers every Id
                 // handed out in this run.
@@ -601,7 +600,7 @@ namespace HTML2PDFCSCL
                         ExitStatusCode = -1;
                     else
                         Interlocked.CompareExchange(ref ExitStatusCode, job.ExitStatusCode, 0);
-                    AddError(job, (job.Status == Job.jobStatus.stopped) ? true : false);
+                    AddError(job, job.Status == Job.jobStatus.stopped);
                     RemoveJob(job);
                 }
                 else if (job.CountAttempts >= job.MaxAttempts)
@@ -626,8 +625,6 @@ namespace HTML2PDFCSCL
                     // job up again before AllowedStartTime is in place.
                     job.Working = false;
                 } // if - else
-
-                job = null;
             } // while
         }
     }
