@@ -253,7 +253,7 @@ namespace HTML2PDFCSCL
 		  return fileInfo.IsReadOnly;
 		}
 
-		private void UploadJobAsync(object data)
+		private void UploadJob(object data)
 		{
 			IncrementUploadCounter();
 			try
@@ -415,7 +415,7 @@ namespace HTML2PDFCSCL
 								GfiName = ""
 
 							};
-							UploadJobAsync(jobData);
+							UploadJob(jobData);
 							
 							// GetStatus returns 0 both for a real 0 and for any exception, so 0 is
 							// handled as a lost connection.
