@@ -36,7 +36,7 @@ namespace HTML2PDFCSCL.Tests
     {
         private string Pdf(string path)
         {
-            return File.ReadAllText(D(path));
+            return File.ReadAllText(TestPath(path));
         }
 
         [Fact]
@@ -44,20 +44,20 @@ namespace HTML2PDFCSCL.Tests
         {
             string page = Write("in/page.html", "<h1>Hello</h1><p>a &amp; b</p>");
 
-            Assert.Equal(0, Run("-src", page, "-dst", D("out")));
+            Assert.Equal(0, Run("-src", page, "-dst", TestPath("out")));
             Assert.StartsWith("%PDF", Pdf("out/page.pdf"));
             Assert.Contains("(Hello a & b)", Pdf("out/page.pdf"));
 
-            Assert.Equal(0, Run("-src", page, "-dst", D("out/{origname}_{origext}_{profile}.pdf"), "-profile", "P1"));
+            Assert.Equal(0, Run("-src", page, "-dst", TestPath("out/{origname}_{origext}_{profile}.pdf"), "-profile", "P1"));
             Assert.Contains("(Hello a & b)", Pdf("out/page_html_P1.pdf"));
 
-            Assert.Equal(0, Run("-src", page, "-dst", D("out/page.pdf")));
-            Assert.True(File.Exists(D("out/page_1.pdf")));
+            Assert.Equal(0, Run("-src", page, "-dst", TestPath("out/page.pdf")));
+            Assert.True(File.Exists(TestPath("out/page_1.pdf")));
             Assert.DoesNotContain(Resources.FileIsOverwritten, Output);
 
-            Assert.Equal(0, Run("-src", page, "-dst", D("out/page.pdf"), "-overwrite"));
+            Assert.Equal(0, Run("-src", page, "-dst", TestPath("out/page.pdf"), "-overwrite"));
             Assert.Contains(Resources.FileIsOverwritten, Output);
-            Assert.False(File.Exists(D("out/page_2.pdf")));
+            Assert.False(File.Exists(TestPath("out/page_2.pdf")));
         }
 
         [Fact]
@@ -68,14 +68,14 @@ namespace HTML2PDFCSCL.Tests
             Write("in/note.txt", "not converted");
             Write("in/sub/c.html", "<p>gamma</p>");
 
-            Assert.Equal(0, Run("-src", D("in"), "-dst", D("out"), "-subfolders", "-threads", "2"));
+            Assert.Equal(0, Run("-src", TestPath("in"), "-dst", TestPath("out"), "-subfolders", "-threads", "2"));
             Assert.Contains("(alpha)", Pdf("out/a.pdf"));
             Assert.Contains("(beta)", Pdf("out/b.pdf"));
             Assert.Contains("(gamma)", Pdf("out/sub/c.pdf"));
-            Assert.Equal(3, Directory.GetFiles(D("out"), "*", SearchOption.AllDirectories).Length);
+            Assert.Equal(3, Directory.GetFiles(TestPath("out"), "*", SearchOption.AllDirectories).Length);
 
-            Assert.Equal(0, Run("-src", D("in"), "-dst", D("out2"), "-exts", "htm"));
-            Assert.Equal(new[] { D("out2/b.pdf") }, Directory.GetFiles(D("out2")));
+            Assert.Equal(0, Run("-src", TestPath("in"), "-dst", TestPath("out2"), "-exts", "htm"));
+            Assert.Equal(new[] { TestPath("out2/b.pdf") }, Directory.GetFiles(TestPath("out2")));
         }
 
         [Fact]
@@ -84,11 +84,11 @@ namespace HTML2PDFCSCL.Tests
             Write("in/a.html", "<p>alpha</p>");
             Write("in/b.htm", "<p>beta</p>");
 
-            Assert.Equal(0, Run("-src", D("in/*.htm"), "-dst", D("out")));
-            Assert.Equal(new[] { D("out/b.pdf") }, Directory.GetFiles(D("out")));
+            Assert.Equal(0, Run("-src", TestPath("in/*.htm"), "-dst", TestPath("out")));
+            Assert.Equal(new[] { TestPath("out/b.pdf") }, Directory.GetFiles(TestPath("out")));
 
             Write("in/sub/c.htm", "<p>gamma</p>");
-            Assert.Equal(0, Run("-src", D("in/*.htm"), "-dst", D("out2"), "-subfolders"));
+            Assert.Equal(0, Run("-src", TestPath("in/*.htm"), "-dst", TestPath("out2"), "-subfolders"));
             Assert.Contains("(gamma)", Pdf("out2/sub/c.pdf"));
         }
 
@@ -99,18 +99,18 @@ namespace HTML2PDFCSCL.Tests
             Write("in/b.htm", "<p>beta</p>");
             Write("in/c.html", "<p>gamma</p>");
             Write("in/d.html", "<p>delta</p>");
-            string list = Write("list.txt", D("in/a.html") + "\n" + D("in/b.htm") + ";named\n" + D("in/c.html") + ";" + D("elsewhere/c2.pdf") + "\n" + D("in/d.html") + "\n");
+            string list = Write("list.txt", TestPath("in/a.html") + "\n" + TestPath("in/b.htm") + ";named\n" + TestPath("in/c.html") + ";" + TestPath("elsewhere/c2.pdf") + "\n" + TestPath("in/d.html") + "\n");
 
-            Assert.Equal(0, Run("-src", list, "-dst", D("out")));
+            Assert.Equal(0, Run("-src", list, "-dst", TestPath("out")));
             Assert.Contains("(alpha)", Pdf("out/a.pdf"));
             Assert.Contains("(beta)", Pdf("out/named.pdf"));
             Assert.Contains("(gamma)", Pdf("out/c2.pdf"));
             Assert.Contains("(delta)", Pdf("out/d.pdf"));
 
             Write("in2/e.html", "<p>epsilon</p>");
-            string patterns = Write("patterns.txt", D("in/*.htm") + "\n" + D("in2") + "\n");
-            Assert.Equal(0, Run("-src", patterns, "-dst", D("out2")));
-            Assert.Equal(new[] { D("out2/b.pdf"), D("out2/e.pdf") }, Directory.GetFiles(D("out2")).OrderBy(f => f));
+            string patterns = Write("patterns.txt", TestPath("in/*.htm") + "\n" + TestPath("in2") + "\n");
+            Assert.Equal(0, Run("-src", patterns, "-dst", TestPath("out2")));
+            Assert.Equal(new[] { TestPath("out2/b.pdf"), TestPath("out2/e.pdf") }, Directory.GetFiles(TestPath("out2")).OrderBy(f => f));
         }
 
         [Fact]
@@ -132,7 +132,7 @@ namespace HTML2PDFCSCL.Tests
                     context.Response.Close();
                 });
 
-                Assert.Equal(0, Run("-src", prefix + "page.html", "-dst", D("out")));
+                Assert.Equal(0, Run("-src", prefix + "page.html", "-dst", TestPath("out")));
             }
             Assert.Contains("(served page)", Pdf("out/page.pdf"));
         }
@@ -142,8 +142,8 @@ namespace HTML2PDFCSCL.Tests
         {
             string page = Write("in/page.html", "<p>alpha</p>");
 
-            Assert.Equal(0, Run("-src", page, "-dst", D("out"), "-delete"));
-            Assert.True(File.Exists(D("out/page.pdf")));
+            Assert.Equal(0, Run("-src", page, "-dst", TestPath("out"), "-delete"));
+            Assert.True(File.Exists(TestPath("out/page.pdf")));
             Assert.False(File.Exists(page));
             Assert.Contains(Resources.eventDeleted, Output);
         }
@@ -153,27 +153,27 @@ namespace HTML2PDFCSCL.Tests
         {
             string marked = Write("in/marked.html", "<p>alpha</p>");
             Write("in/marked.html.lock", "");
-            Assert.Equal(0, Run("-src", marked, "-dst", D("out")));
+            Assert.Equal(0, Run("-src", marked, "-dst", TestPath("out")));
             Assert.Contains(Resources.LockIsExist, Output);
             Assert.Contains(Resources.FileIsSkipped, Output);
 
             string open = Write("in/open.html", "<p>beta</p>");
             using (new FileStream(open, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
             {
-                Assert.Equal(1, Run("-src", open, "-dst", D("out"), "-skiplocked"));
+                Assert.Equal(1, Run("-src", open, "-dst", TestPath("out"), "-skiplocked"));
             }
             Assert.Contains(Resources.FileIsBlocked, Output);
             Assert.True(File.Exists(open + ".lock"));
-            Assert.False(Directory.Exists(D("out")));
+            Assert.False(Directory.Exists(TestPath("out")));
         }
 
         [Fact]
         public void ReportPrintsEveryRecordAndIdsContinueAcrossRuns()
         {
             string page = Write("in/page.html", "<p>alpha</p>");
-            Run("-src", page, "-dst", D("out"));
+            Run("-src", page, "-dst", TestPath("out"));
             string[] first = Output.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
-            Run("-src", page, "-dst", D("out"));
+            Run("-src", page, "-dst", TestPath("out"));
             string[] second = Output.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
 
             Assert.Equal(2, first.Length);
@@ -188,9 +188,9 @@ namespace HTML2PDFCSCL.Tests
         {
             string empty = Write("in/empty.html", "");
 
-            Assert.Equal(-1, Run("-src", empty, "-dst", D("out")));
+            Assert.Equal(-1, Run("-src", empty, "-dst", TestPath("out")));
             Assert.Contains(Resources.ErrorConverting, Output);
-            Assert.False(Directory.Exists(D("out")));
+            Assert.False(Directory.Exists(TestPath("out")));
         }
     }
 }

@@ -19,11 +19,11 @@ namespace HTML2PDFCSCL.Tests
         public void FailureIsReportedWithExitCodeMinusOne(string src, string message)
         {
             Write("in/page.html", "<p>Hello</p>");
-            string[] args = src == "" ? new string[0] : new[] { "-src", D(src), "-dst", D("out") };
+            string[] args = src == "" ? new string[0] : new[] { "-src", TestPath(src), "-dst", TestPath("out") };
 
             Assert.Equal(-1, Run(args));
             Assert.Contains(Resources.ResourceManager.GetString(message), Output);
-            Assert.False(Directory.Exists(D("out")));
+            Assert.False(Directory.Exists(TestPath("out")));
         }
 
         [Fact]
@@ -35,7 +35,7 @@ namespace HTML2PDFCSCL.Tests
             FileStream open = new FileStream(page, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
             Task.Delay(5000).ContinueWith(t => open.Dispose());
 
-            Assert.Equal(-1, Run("-src", page, "-dst", D("out")));
+            Assert.Equal(-1, Run("-src", page, "-dst", TestPath("out")));
             Assert.Contains(Resources.ConnectionFalied, Output);
         }
     }

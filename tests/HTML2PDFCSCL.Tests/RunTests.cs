@@ -14,16 +14,16 @@ namespace HTML2PDFCSCL.Tests
         private readonly string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
         protected string Output;
 
-        protected string D(string path)
+        protected string TestPath(string path)
         {
             return Path.Combine(dir, path);
         }
 
         protected string Write(string path, string text)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(D(path)));
-            File.WriteAllText(D(path), text);
-            return D(path);
+            Directory.CreateDirectory(Path.GetDirectoryName(TestPath(path)));
+            File.WriteAllText(TestPath(path), text);
+            return TestPath(path);
         }
 
         protected int Run(params string[] args)
